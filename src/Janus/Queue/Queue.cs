@@ -1,0 +1,4 @@
+// CrestronSharpCS imports this namespace; the message handler keeps its queue itself.
+namespace Janus.Queue
+{
+}
