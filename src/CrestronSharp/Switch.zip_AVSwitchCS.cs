@@ -90,6 +90,9 @@ namespace CrestronSharp
             _msgHandler = new CustomMessageHandler(this);
             _msgHandler.onConnectStateChanged += new Janus.MessageHandler.MessageHandler.ConnectStateChangedEventHandler(ConnectionStateChanged);
 
+            _rxDataHandler = new RxDataHandler();
+            _rxDataHandler.CompleteMessageReceived += OnSwitchTableLine;
+
             _inputDevices = new Dictionary<int, MxNetDevice>();
             _outputDevices = new Dictionary<int, MxNetDevice>();
             _transmitters = new Dictionary<string, MxNetDevice>();
@@ -137,6 +140,28 @@ namespace CrestronSharp
         private void OnDataRX(Janus.Comms.Socket socket, Byte[] theData)
         {
             _debug.PrintLine("Data received, theData=" + Encoding.ASCII.GetString(theData, 0, theData.Length));
+            _rxDataHandler.RxDataByte(theData);
+        }
+
+        /// <summary>
+        /// Hands a line of a matrix table to the feedback delegate that its first word names.
+        /// </summary>
+        private void OnSwitchTableLine(string data)
+        {
+            StringParamDelegate feedback = null;
+            switch (data.Split(' ')[0])
+            {
+                case "video":
+                    feedback = VideoSwitchFeedbackDelegate;
+                    break;
+                case "audio":
+                    feedback = AudioSwitchFeedbackDelegate;
+                    break;
+                case "usb":
+                    feedback = UsbSwitchFeedbackDelegate;
+                    break;
+            }
+            if (feedback != null) feedback(data);
         }
 
         private void OnDataTX(Janus.Comms.Socket socket, int numOfBytes)
@@ -1244,7 +1269,9 @@ namespace CrestronSharp
             foreach (KeyValuePair<int, MxNetDevice> outputPair in _outputDevices)
             {
                 int output = outputPair.Key;
-                string txName = outputPair.Value.Tx;
+                // The mapped device is the one first discovered; the last device list holds what
+                // it shows now.
+                string txName = _receivers[outputPair.Value.Mac].Tx;
 
                 foreach (KeyValuePair<int, MxNetDevice> inputPair in _inputDevices)
                 {
