@@ -724,7 +724,7 @@ namespace CrestronSharp
         }
 
         /// <summary>
-        /// Expects space-separated fields: "VW add &lt;id&gt; &lt;x&gt; &lt;y&gt; ? &lt;n&gt;
+        /// Expects space-separated fields: "VW add &lt;id&gt; &lt;x&gt; &lt;y&gt; &lt;input&gt; &lt;n&gt;
         /// &lt;outputs&gt;" or "VW change &lt;id&gt; &lt;newIn&gt; &lt;oldIn&gt;". Returns the text
         /// after the last ';'. On a missing output it returns "", which discards any commands still
         /// queued behind it.
@@ -793,7 +793,7 @@ namespace CrestronSharp
                         }
                     }
 
-                    var _input = Convert.ToInt16(CommandSplit[3]);
+                    var _input = Convert.ToInt16(CommandSplit[5]);
                     if (_inputDevices.ContainsKey(_input))
                     {
                         _msgHandler.AddMessage(new Janus.MessageHandler.MessageItem("vw tx " + CommandSplit[2] + " " + _inputDevices[_input].Alias, "TAGvwChange " + CommandSplit[2]));
@@ -1151,11 +1151,14 @@ namespace CrestronSharp
                 var sOut = Array.ConvertAll(_outputsToUse, x => int.Parse(x));
                 var outputs = _outputDevices.Where(d => sOut.Contains(d.Key)).ToDictionary(v => v.Key, v => v.Value);
 
+                // Each mapped output is saved as "out - comb SW in;", in being the input it shows now.
                 string saveStr = "";
-                int i = 0;
                 foreach (KeyValuePair<int, MxNetDevice> kvPair in outputs)
                 {
-                    saveStr = saveStr + sOut[i].ToString() + " - ";
+                    foreach (KeyValuePair<int, MxNetDevice> inputPair in _inputDevices.Where(d => d.Value.Alias == _receivers[kvPair.Value.Mac].Tx))
+                    {
+                        saveStr = saveStr + kvPair.Key + " - comb SW " + inputPair.Key + ";";
+                    }
                 }
 
                 _debug.PrintLine(saveStr);
@@ -1231,20 +1234,22 @@ namespace CrestronSharp
                 if (type.ToLower() == "in")
                 {
                     // input here
+                    // Every list makes new device objects: each gets its number, mapped or not, so
+                    // AutoConfigureAliases does not take it for an unnamed one.
+                    _transmitters[mac].Port = deviceNumber;
                     if (!_inputDevices.ContainsKey(deviceNumber))
                     {
                         _debug.PrintLine("ExtractAlias input tx deviceNumber {0} aliasName {1}", deviceNumber, aliasName);
-                        _transmitters[mac].Port = deviceNumber;
                         _inputDevices.Add(deviceNumber, _transmitters[mac]);
                         AliasExtractInDelegate(deviceNumber, devName);
                     }
                 } else
                 {
                     // output here
+                    _receivers[mac].Port = deviceNumber;
                     if (!_outputDevices.ContainsKey(deviceNumber))
                     {
                         _debug.PrintLine("ExtractAlias output rx deviceNumber {0} aliasName {1}", deviceNumber, aliasName);
-                        _receivers[mac].Port = deviceNumber;
                         _outputDevices.Add(deviceNumber, _receivers[mac]);
                         AliasExtractOutDelegate(deviceNumber, devName);
                     }
