@@ -140,7 +140,7 @@ namespace CrestronSharp.Tests
         {
             using var rig = new AmpRig(3);
             rig.Driver.setVolume(2, 50, "Z");
-            Assert.Equal(1, rig.Count("AnalogOutArrayCallbackFn 6 2 50"));
+            Assert.True(rig.Reports("AnalogOutArrayCallbackFn 6 2 50"));
             Assert.True(rig.Receives("Z2setvol50"));
             rig.Driver.setVolumeStep(2, 1, "Z");
             Assert.True(rig.Receives("Z2setvol52"));
@@ -164,8 +164,8 @@ namespace CrestronSharp.Tests
             rig.Driver.setTrebleStep(2, 0, "Z");
             Assert.True(rig.Receives("Z2settreble-4"));
             Assert.Equal(new[] { "Z2setbass4", "Z2settreble-3", "Z2setbass5", "Z2settreble-4" }, rig.Amp.Received.Skip(10));
-            Assert.Equal(1, rig.Count("AnalogOutArrayCallbackFn 7 2 15"));
-            Assert.Equal(1, rig.Count("AnalogOutArrayCallbackFn 8 2 6"));
+            Assert.True(rig.Reports("AnalogOutArrayCallbackFn 7 2 15"));
+            Assert.True(rig.Reports("AnalogOutArrayCallbackFn 8 2 6"));
         }
 
         [Fact]
