@@ -46,9 +46,14 @@ namespace CrestronSharp.Tests
 
         public int Count(string feedback)
         {
+            return Count(f => f == feedback);
+        }
+
+        int Count(Func<string, bool> match)
+        {
             lock (_feedback)
             {
-                return _feedback.Count(f => f == feedback);
+                return _feedback.Count(match);
             }
         }
 
@@ -71,13 +76,14 @@ namespace CrestronSharp.Tests
         }
 
         /// <summary>
-        /// Re-reads the device list through the heartbeat, as a poll does.
+        /// Re-reads the device list through the heartbeat, as a poll does, and waits until the
+        /// driver has read it.
         /// </summary>
         public void ReadDeviceList()
         {
-            int times = Matrix.Received.Count(c => c == "config get devicelist") + 1;
+            int lists = Count(f => f.StartsWith("ConfigurationStatusDelegate"));
             Driver.SendHeartbeatEvent();
-            Assert.True(Receives("config get devicelist", times));
+            Assert.True(Eventually.True(() => Count(f => f.StartsWith("ConfigurationStatusDelegate")) > lists));
         }
 
         public void Dispose()
