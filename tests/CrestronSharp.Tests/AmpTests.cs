@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using Devices;
 using Janus.Comms;
 using Janus.MessageHandler;
@@ -10,33 +8,13 @@ using Xunit;
 namespace CrestronSharp.Tests
 {
     /// <summary>
-    /// Waits for a condition that other threads bring about.
-    /// </summary>
-    static class Eventually
-    {
-        public static bool True(Func<bool> condition, int milliseconds = 8000)
-        {
-            for (int waited = 0; !condition(); waited += 50)
-            {
-                if (waited >= milliseconds)
-                {
-                    return false;
-                }
-                Thread.Sleep(50);
-            }
-            return true;
-        }
-    }
-
-    /// <summary>
     /// The amplifier driver connected to the amplifier stand-in, its callbacks collected as the
     /// host prints them.
     /// </summary>
-    sealed class AmpRig : IDisposable
+    sealed class AmpRig : Rig
     {
         public readonly AmpStandIn Amp = new AmpStandIn(0, 8);
         public readonly CrestronSharpCS Driver = new CrestronSharpCS();
-        readonly List<string> _feedback = new List<string>();
 
         public AmpRig(int model)
         {
@@ -51,31 +29,7 @@ namespace CrestronSharp.Tests
             Assert.True(Eventually.True(() => Count("DigitalOutArrayCallbackFn 5 8 0") == 1), "first poll");
         }
 
-        void Add(params object[] values)
-        {
-            lock (_feedback)
-            {
-                _feedback.Add(string.Join(" ", values));
-            }
-        }
-
-        public int Count(string feedback)
-        {
-            lock (_feedback)
-            {
-                return _feedback.Count(f => f == feedback);
-            }
-        }
-
-        public bool Reports(string feedback, int times = 1)
-        {
-            return Eventually.True(() => Count(feedback) >= times);
-        }
-
-        public bool Receives(string command, int times = 1)
-        {
-            return Eventually.True(() => Amp.Received.Count(c => c == command) >= times);
-        }
+        protected override DeviceStandIn Device => Amp;
 
         /// <summary>
         /// Sends a command that always goes out and waits for it: what was queued before it has
@@ -86,11 +40,6 @@ namespace CrestronSharp.Tests
             int times = Amp.Received.Count(c => c == "MUTE?") + 1;
             Driver.MessageSendHeartbeat();
             Assert.True(Receives("Z8loudness?", times));
-        }
-
-        public void Dispose()
-        {
-            Amp.Stop();
         }
     }
 

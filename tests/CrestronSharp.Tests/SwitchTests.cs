@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Devices;
@@ -10,11 +9,10 @@ namespace CrestronSharp.Tests
     /// The controller driver connected to the controller stand-in, its delegates collected as the
     /// host prints them.
     /// </summary>
-    sealed class SwitchRig : IDisposable
+    sealed class SwitchRig : Rig
     {
         public readonly MatrixStandIn Matrix;
         public readonly AVSwitchCS Driver = new AVSwitchCS();
-        readonly List<string> _feedback = new List<string>();
 
         public SwitchRig(string password = null, bool waitForList = true)
         {
@@ -36,36 +34,7 @@ namespace CrestronSharp.Tests
             }
         }
 
-        void Add(params object[] values)
-        {
-            lock (_feedback)
-            {
-                _feedback.Add(string.Join(" ", values));
-            }
-        }
-
-        public int Count(string feedback)
-        {
-            return Count(f => f == feedback);
-        }
-
-        int Count(Func<string, bool> match)
-        {
-            lock (_feedback)
-            {
-                return _feedback.Count(match);
-            }
-        }
-
-        public bool Reports(string feedback, int times = 1)
-        {
-            return Eventually.True(() => Count(feedback) >= times);
-        }
-
-        public bool Receives(string command, int times = 1)
-        {
-            return Eventually.True(() => Matrix.Received.Count(c => c == command) >= times);
-        }
+        protected override DeviceStandIn Device => Matrix;
 
         /// <summary>
         /// What the controller received after its first device list.
@@ -84,11 +53,6 @@ namespace CrestronSharp.Tests
             int lists = Count(f => f.StartsWith("ConfigurationStatusDelegate"));
             Driver.SendHeartbeatEvent();
             Assert.True(Eventually.True(() => Count(f => f.StartsWith("ConfigurationStatusDelegate")) > lists));
-        }
-
-        public void Dispose()
-        {
-            Matrix.Stop();
         }
     }
 
