@@ -48,7 +48,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void ConnectsPollsReportsZonesAndReconnectsAfterADrop()
         {
-            using var rig = new AmpRig(3);
+            var rig = new AmpRig(3);
             Assert.Equal(1, rig.Count("StrOutCallbackFn 1 CONNECTED"));
             Assert.Equal(1, rig.Count("DigitalOutCallbackFn 1 1"));
             Assert.Equal(new[] { "SYSTEMstat?", "MUTE?" }.Concat(Enumerable.Range(1, 8).Select(z => "Z" + z + "loudness?")), rig.Amp.Received);
@@ -75,7 +75,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void PowerSwitchesAZone()
         {
-            using var rig = new AmpRig(3);
+            var rig = new AmpRig(3);
             rig.Driver.setPower(2, 1, "Z");
             Assert.True(rig.Receives("Z2on"));
             Assert.True(rig.Reports("DigitalOutArrayCallbackFn 1 2 1"));
@@ -87,7 +87,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void VolumeIsSetAndSteppedForZonesAndGroups()
         {
-            using var rig = new AmpRig(3);
+            var rig = new AmpRig(3);
             rig.Driver.setVolume(2, 50, "Z");
             Assert.True(rig.Reports("AnalogOutArrayCallbackFn 6 2 50"));
             Assert.True(rig.Receives("Z2setvol50"));
@@ -106,7 +106,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void BassAndTrebleAreSentOnTheAmplifiersScale()
         {
-            using var rig = new AmpRig(3);
+            var rig = new AmpRig(3);
             rig.Driver.setBass(2, 14, "Z");
             rig.Driver.setTreble(2, 7, "Z");
             rig.Driver.setBassStep(2, 1, "Z");
@@ -120,7 +120,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void MuteAndLoudnessAreSetAndPolled()
         {
-            using var rig = new AmpRig(3);
+            var rig = new AmpRig(3);
             rig.Driver.setMute(3, 1, "Z");
             rig.Driver.setLoudness(3, 1, "Z");
             Assert.True(rig.Receives("Z3mute"));
@@ -139,7 +139,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void SourceSwitchesAZoneAndAGroupedZoneOnlyWithItsGroup()
         {
-            using var rig = new AmpRig(3);
+            var rig = new AmpRig(3);
             rig.Driver.setSource(2, 4, "Z");
             Assert.True(rig.Receives("Z2sourceMX4"));
             Assert.True(rig.Reports("AnalogOutArrayCallbackFn 9 2 4"));
@@ -156,7 +156,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void GroupTogglesMembership()
         {
-            using var rig = new AmpRig(3);
+            var rig = new AmpRig(3);
             rig.Driver.setGroup(2, 3);
             Assert.True(rig.Reports("DigitalOutArrayCallbackFn 13 2 1"));
             Assert.Equal(1, rig.Count("DigitalOutArrayCallbackFn 11 2 0"));
@@ -169,7 +169,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void StatusTableGivesZoneFeedbackPerModel()
         {
-            using var rig = new AmpRig(2);
+            var rig = new AmpRig(2);
             string row = "Zone {0}, {0}, on, {1}, 40, -4, 2, 0, 2, 30, 1,";
             rig.Driver.parseSystemStat("Zone, Number, Power, Input,\r\n" + string.Join("\r\n",
                 Enumerable.Range(1, 5).Select(zone => string.Format(row, zone, zone == 5 ? "DXb" : "MX3"))));
@@ -208,7 +208,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void M4800PanelZones9And10AreAmpZones5And6AndOthersAreNotSent()
         {
-            using var rig = new AmpRig(2);
+            var rig = new AmpRig(2);
             rig.Driver.setPower(9, 1, "Z");
             rig.Driver.setPower(10, 1, "Z");
             rig.Driver.setPower(6, 1, "Z");
@@ -225,7 +225,7 @@ namespace CrestronSharp.Tests
         [InlineData(3, "10,11", "Z1sourceDXb")]
         public void EachModelTakesItsOwnSources(int model, string sources, string sent)
         {
-            using var rig = new AmpRig(model);
+            var rig = new AmpRig(model);
             foreach (string source in sources.Split(','))
             {
                 rig.Driver.setSource(1, int.Parse(source), "Z");
@@ -237,7 +237,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void OutOfRangeLevelsAreNotSentAndStepsStopAtTheEnds()
         {
-            using var rig = new AmpRig(3);
+            var rig = new AmpRig(3);
             rig.Driver.setVolume(2, 150, "Z");
             rig.Driver.setBass(2, 21, "Z");
             rig.Driver.setTreble(2, -1, "Z");
@@ -255,7 +255,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void ACommandErrorIsDroppedAndTheNextMessageStillGetsItsAnswer()
         {
-            using var rig = new AmpRig(3);
+            var rig = new AmpRig(3);
             var handler = new CrestronSharpMsgHandler(rig.Driver);
             var comms = new TCPSocketClient();
             comms.Initialise("127.0.0.1", rig.Amp.Port, 32000);

@@ -14,8 +14,9 @@ namespace CrestronSharp.Tests
 {
     /// <summary>
     /// The test's own end of a loopback link: the lines the handler sends, and what it is sent.
+    /// It stays up after the test, as a Rig's stand-in does.
     /// </summary>
-    sealed class Peer : IDisposable
+    sealed class Peer
     {
         readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
         readonly BlockingCollection<string> _lines = new BlockingCollection<string>();
@@ -59,12 +60,6 @@ namespace CrestronSharp.Tests
             catch (IOException)
             {
             }
-        }
-
-        public void Dispose()
-        {
-            _listener.Stop();
-            _client?.Close();
         }
     }
 
@@ -117,7 +112,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void MessagesGoOutOneAtATimeInOrderOnceOperational()
         {
-            using var peer = new Peer();
+            var peer = new Peer();
             var handler = new LineHandler(peer.Port, false);
             handler.AddMessage(new MessageItem("one\n"));
             handler.OpenComms();
@@ -134,7 +129,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void AnUnansweredMessageIsSentAgainThenDroppedForTheNext()
         {
-            using var peer = new Peer();
+            var peer = new Peer();
             var handler = new LineHandler(peer.Port, true);
             var timedOut = new List<object>();
             handler.AddMessage(new MessageItem("one\n", 300, 1) { OnTimeout = msg => timedOut.Add(msg.Message) });
@@ -150,7 +145,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void NullKeepsTheInputBufferAndAStringReplacesIt()
         {
-            using var peer = new Peer();
+            var peer = new Peer();
             var handler = new LineHandler(peer.Port, true);
             handler.AddMessage(new MessageItem("one\n"));
             handler.AddMessage(new MessageItem("two\n"));

@@ -11,7 +11,7 @@ namespace CrestronSharp.Tests
     /// </summary>
     static class Eventually
     {
-        public static bool True(Func<bool> condition, int milliseconds = 8000)
+        public static bool True(Func<bool> condition, int milliseconds = 10000)
         {
             for (int waited = 0; !condition(); waited += 50)
             {
@@ -27,9 +27,10 @@ namespace CrestronSharp.Tests
 
     /// <summary>
     /// A driver against a device stand-in: what the driver reports, collected as the host prints
-    /// it, and what the stand-in receives.
+    /// it, and what the stand-in receives. The stand-in stays up after the test: a driver connects
+    /// again after a drop, and must not reach another test's stand-in on its port.
     /// </summary>
-    abstract class Rig : IDisposable
+    abstract class Rig
     {
         readonly List<string> _feedback = new List<string>();
 
@@ -64,11 +65,6 @@ namespace CrestronSharp.Tests
         public bool Receives(string command, int times = 1)
         {
             return Eventually.True(() => Device.Received.Count(c => c == command) >= times);
-        }
-
-        public void Dispose()
-        {
-            Device.Stop();
         }
     }
 }

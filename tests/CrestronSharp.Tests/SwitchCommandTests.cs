@@ -9,7 +9,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void VideoWallCommandsAreBuiltFromTheMaps()
         {
-            using var rig = new SwitchRig();
+            var rig = new SwitchRig();
             rig.Driver.AddTobuffer("VW add 1 2 1 1 0 1,2;", "vw");
             rig.Driver.AddTobuffer("VW gap 1 1 2 3 4;VW remove 1;", "vw");
             Assert.True(rig.Receives("vw rm 1", 2));
@@ -23,7 +23,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void OneWayCommandsGetTheAliasesInPlace()
         {
-            using var rig = new SwitchRig();
+            var rig = new SwitchRig();
             rig.Driver.AddTobuffer("set user alias user_index:OUTPUT_ALIAS[1]:Remove alpha=1;", "oneway");
             rig.Driver.AddTobuffer("cec INPUT_ALIAS[1,2] to OUTPUT_ALIAS[2,9] now;", "oneway");
             Assert.True(rig.Receives("cec  IN1-BluRay IN2-Sky to  OUT2-Kitchen now"));
@@ -33,7 +33,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void SerialTextIsSentInHexAndSettingsOnTheNextDeviceList()
         {
-            using var rig = new SwitchRig();
+            var rig = new SwitchRig();
             rig.Driver.SerialChg("SERIAL_TX 1 AB;");
             rig.Driver.SerialChg("SERIAL_RX 2 ok;");
             rig.Driver.SerialSettingsChg("config set device rs232setting 9600 INPUT_ALIAS[1]OUTPUT_ALIAS[2];");
@@ -51,7 +51,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void AudioInputTypeIsSentPerOutputAndCecOnlyResolves()
         {
-            using var rig = new SwitchRig();
+            var rig = new SwitchRig();
             rig.Driver.ExtractOutputForCEC("1,2", "on");
             rig.Driver.ExtractOutputForAudio("1,2", "hdmi");
             Assert.True(rig.Receives("config set device audio input type hdmi OUT2-Kitchen"));
@@ -63,7 +63,7 @@ namespace CrestronSharp.Tests
         {
             Directory.CreateDirectory("NVRAM");
             File.Delete(Path.Combine("NVRAM", "BookMark.txt"));
-            using var rig = new SwitchRig();
+            var rig = new SwitchRig();
             rig.Driver.Favourites("FAV_CREATE 1,2=5;");
             rig.Driver.AddTobuffer("SW 1=2;SW 2=1;", "comb");
             rig.ReadDeviceList();
@@ -83,7 +83,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void AutoConfigureNamesTheUnnamedDevicesAndRebootReachesEach()
         {
-            using var rig = new SwitchRig();
+            var rig = new SwitchRig();
             // A device list read before must not make the named devices look unnamed.
             rig.ReadDeviceList();
             rig.Driver.AutoConfigureAliases();
@@ -123,7 +123,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void AWallIsLaidOutByRowsAndChangeSwapsItsInput()
         {
-            using var rig = new SwitchRig();
+            var rig = new SwitchRig();
             rig.Driver.AddTobuffer("VW add 2 1 2 2 7 1,2;VW change 2 1 2;", "vw");
             rig.Driver.AddTobuffer("VW add 3 2 1 1 0 1,9;VW remove 3;", "vw");
             Assert.True(rig.Receives("vw rx 3 OUT1-Lounge:1:1:0"));
@@ -140,7 +140,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void SerialSettingsWaitForAnUnmappedPortAndUnknownSerialTargetsSendNothing()
         {
-            using var rig = new SwitchRig();
+            var rig = new SwitchRig();
             rig.Driver.SerialChg("SERIAL_TX 3 x;");
             rig.Driver.SerialChg("SERIAL_RX 1 y;");
             rig.Driver.SerialSettingsChg("config set device rs232setting 115200 INPUT_ALIAS[3]OUTPUT_ALIAS[3];");

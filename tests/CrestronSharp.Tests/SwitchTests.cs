@@ -61,7 +61,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void ConnectsLogsInAndMapsTheDevices()
         {
-            using var rig = new SwitchRig();
+            var rig = new SwitchRig();
             Assert.Equal(new[] { "USERNAME_PLACEHOLDER", "PASSWORD_PLACEHOLDER", "config get devicelist" }, rig.Matrix.Received);
             Assert.Equal(1, rig.Count("ConnectionStatusDelegate CONNECTED"));
             Assert.Equal(1, rig.Count("ConnectionStateDelegate 1"));
@@ -83,7 +83,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void SwitchingSendsVideoAndAudioAndReportsTheTablesAndTheNewRoutes()
         {
-            using var rig = new SwitchRig();
+            var rig = new SwitchRig();
             rig.Driver.AddTobuffer("SW 1,2=2;", "comb");
             Assert.True(rig.Reports("AudioSwitchFeedbackDelegate audio matrix get IN2-Sky OUT2-Kitchen\r\n"));
             Assert.Equal(new[] { "matrix aset :video IN2-Sky OUT1-Lounge OUT2-Kitchen", "matrix aset :audio IN2-Sky OUT1-Lounge OUT2-Kitchen" }, rig.Commands);
@@ -116,7 +116,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void ARefusedLoginIsTriedAgainAndNothingIsConnected()
         {
-            using var rig = new SwitchRig("secret", false);
+            var rig = new SwitchRig("secret", false);
             Assert.True(rig.Receives("USERNAME_PLACEHOLDER", 2));
             Assert.Equal(new[] { "USERNAME_PLACEHOLDER", "PASSWORD_PLACEHOLDER", "USERNAME_PLACEHOLDER" }, rig.Matrix.Received.Take(3));
             Assert.Equal(0, rig.Count("ConnectionStatusDelegate CONNECTED"));
@@ -126,7 +126,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void SwitchesAreBatchedPerTypeAndWaitForTheirEnd()
         {
-            using var rig = new SwitchRig();
+            var rig = new SwitchRig();
             rig.Driver.AddTobuffer("SW 1=2;SW 2=1;", "comb");
             rig.Driver.AddTobuffer("SW 1=", "video");
             rig.Driver.AddTobuffer("1;", "video");
@@ -144,7 +144,7 @@ namespace CrestronSharp.Tests
         [Fact]
         public void AnUnknownInputOrOutputSendsNothing()
         {
-            using var rig = new SwitchRig();
+            var rig = new SwitchRig();
             rig.Driver.AddTobuffer("SW 3=1;", "comb");
             rig.Driver.AddTobuffer("SW 1,2=3;", "comb");
             rig.Driver.AddTobuffer("SW 2=1;", "video");
