@@ -1437,13 +1437,15 @@ namespace CrestronSharp
             for (int i = 1; i < zoneTargetVolume.Length; i++)
             {
                 // A zero target is treated as "nothing pending" and skipped, because the array
-                // starts zeroed and is never cleared. So a genuine target of 0 (volume minimum, or
-                // bass/treble at the bottom of the 0..20 UI scale) is never applied from here.
+                // starts zeroed and each entry goes back to 0 once applied. So a genuine target
+                // of 0 (volume minimum, or bass/treble at the bottom of the 0..20 UI scale) is
+                // never applied from here.
                 if (zoneTargetVolume[i] > 0)
                 {
                     // only update if the value is != 0, this is effectively a null as the targetVol array is written to on up/down commands
                     updateVolumeFb((ushort)i, (ushort)zoneTargetVolume[i]);
                     zoneVolume[i] = zoneTargetVolume[i];
+                    zoneTargetVolume[i] = 0;
                 }
             }
         }
@@ -1456,6 +1458,7 @@ namespace CrestronSharp
                 {
                     updateBassFb((ushort)i, (ushort)zoneTargetBass[i]);
                     zoneBass[i] = zoneTargetBass[i];
+                    zoneTargetBass[i] = 0;
                 }
             }
         }
@@ -1468,6 +1471,7 @@ namespace CrestronSharp
                 {
                     updateTrebleFb((ushort)i, (ushort)zoneTargetTreble[i]);
                     zoneTreble[i] = zoneTargetTreble[i];
+                    zoneTargetTreble[i] = 0;
                 }
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using Devices;
 using Janus.Comms;
 using Janus.MessageHandler;
@@ -101,6 +102,18 @@ namespace CrestronSharp.Tests
             Assert.True(rig.Receives("GRP3vol+"));
             // The amplifier's answer is held back by the throttle, then reported.
             Assert.True(rig.Reports("AnalogOutArrayCallbackFn 6 2 51"));
+
+            // Past the throttle the group's steps report at once; another zone's held-back level
+            // then brings back none of zone 2's.
+            Thread.Sleep(2500);
+            rig.Driver.setVolumeStep(3, 1, "GRP");
+            rig.Driver.setVolumeStep(3, 1, "GRP");
+            Assert.True(rig.Reports("AnalogOutArrayCallbackFn 6 2 53"));
+            rig.Driver.setVolume(3, 40, "Z");
+            Assert.True(rig.Reports("AnalogOutArrayCallbackFn 6 3 40", 2));
+            Assert.Equal(1, rig.Count("AnalogOutArrayCallbackFn 6 2 51"));
+            rig.Driver.setVolumeStep(2, 1, "Z");
+            Assert.True(rig.Receives("Z2setvol55"));
         }
 
         [Fact]
