@@ -1,6 +1,7 @@
 // A stand-in for the multi-zone amplifier, not the device: it keeps each zone's state and answers
 // from it. A command ends in '\r'; the answer is the command's echo, '\r' included, then its lines,
-// each ending in "\r\n", in one write. What it does not know it answers "xx".
+// each ending in "\r\n", in one write. A GRP<n> command changes every zone in group n and answers a
+// line a zone, as that zone's own command would. What it does not know it answers "xx".
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -84,14 +85,8 @@ namespace Devices
                 int step = match.Groups[3].Value == "+" ? 1 : -1;
                 return ForGroup(int.Parse(match.Groups[1].Value), zone => setting + Step(zone, setting, step));
             }
-            match = Regex.Match(command, "^GRP(\\d+)source(MX\\d+|DX[a-d]|LX|BX\\d+)$");
-            if (match.Success)
-            {
-                return ForGroup(int.Parse(match.Groups[1].Value), zone => "source" + (zone.Source = match.Groups[2].Value));
-            }
-            match = Regex.Match(command, "^(Z\\d+|DXO[a-d])(on|off|mute|unmute|loudness\\?|loudness[01]|setvol|setbass|settreble|incGRP|source)(.*)$");
-            Zone target;
-            if (!match.Success || !_zones.TryGetValue(match.Groups[1].Value, out target))
+            match = Regex.Match(command, "^(Z\\d+|DXO[a-d]|GRP\\d+)(on|off|mute|unmute|loudness\\?|loudness[01]|setvol|setbass|settreble|incGRP|source)(.*)$");
+            if (!match.Success)
             {
                 return "xx\r\n";
             }
@@ -99,59 +94,81 @@ namespace Devices
             string verb = match.Groups[2].Value;
             string value = match.Groups[3].Value;
             bool takesValue = verb == "setvol" || verb == "setbass" || verb == "settreble" || verb == "incGRP" || verb == "source";
-            if (takesValue == (value.Length == 0) || (name.StartsWith("DXO") && verb != "source"))
+            if (takesValue == (value.Length == 0) || (name.StartsWith("DXO") && verb != "source")
+                || (name.StartsWith("GRP") && (verb == "loudness?" || verb == "incGRP")))
             {
                 return "xx\r\n";
             }
+            if (name.StartsWith("GRP"))
+            {
+                return ForGroup(int.Parse(name.Substring(3)), zone => Change(zone, verb, value));
+            }
+            Zone target;
+            if (!_zones.TryGetValue(name, out target))
+            {
+                return "xx\r\n";
+            }
+            if (verb == "loudness?")
+            {
+                return (target.Loudness ? "on" : "off") + "\r\n";
+            }
+            string change = Change(target, verb, value);
+            return change == null ? "xx\r\n" : name + change + "\r\n";
+        }
+
+        /// <summary>
+        /// Applies the verb and its value to the zone; returns the answer that follows the zone's
+        /// name, or null when the value is not one the verb takes.
+        /// </summary>
+        static string Change(Zone target, string verb, string value)
+        {
             switch (verb)
             {
                 case "on":
                 case "off":
                     target.Power = verb == "on";
-                    return name + verb + "\r\n";
+                    return verb;
                 case "mute":
                 case "unmute":
                     target.Mute = verb == "mute";
-                    return name + verb + "\r\n";
-                case "loudness?":
-                    return (target.Loudness ? "on" : "off") + "\r\n";
+                    return verb;
                 case "loudness0":
                 case "loudness1":
                     target.Loudness = verb == "loudness1";
-                    return name + verb + "\r\n";
+                    return verb;
                 case "source":
                     if (!Regex.IsMatch(value, "^(MX\\d+|DX[a-d]|LX|BX\\d+)$"))
                     {
-                        return "xx\r\n";
+                        return null;
                     }
                     target.Source = value;
-                    return name + "source" + value + "\r\n";
+                    return "source" + value;
             }
             int level;
             if (!int.TryParse(value, out level))
             {
-                return "xx\r\n";
+                return null;
             }
             switch (verb)
             {
                 case "setvol":
                     target.Volume = Math.Clamp(level, 0, 100);
-                    return name + "vol" + target.Volume + "\r\n";
+                    return "vol" + target.Volume;
                 case "setbass":
                     target.Bass = Math.Clamp(level, -10, 10);
-                    return name + "bass" + target.Bass + "\r\n";
+                    return "bass" + target.Bass;
                 case "settreble":
                     target.Treble = Math.Clamp(level, -10, 10);
-                    return name + "treble" + target.Treble + "\r\n";
+                    return "treble" + target.Treble;
                 default:
                     target.Group = level;
-                    return name + "grp" + level + "\r\n";
+                    return "grp" + level;
             }
         }
 
         /// <summary>
         /// Changes every zone in the group, the answer a line a zone: "Z&lt;n&gt;" and what the
-        /// change returns.
+        /// change returns; "xx" when the change takes no zone's value, which is the same for all.
         /// </summary>
         string ForGroup(int group, Func<Zone, string> change)
         {
@@ -161,7 +178,12 @@ namespace Devices
                 Zone zone = _zones["Z" + number];
                 if (zone.Group == group)
                 {
-                    answer.Append("Z" + number + change(zone) + "\r\n");
+                    string line = change(zone);
+                    if (line == null)
+                    {
+                        return "xx\r\n";
+                    }
+                    answer.Append("Z" + number + line + "\r\n");
                 }
             }
             return answer.ToString();

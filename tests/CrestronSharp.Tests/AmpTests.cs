@@ -83,6 +83,10 @@ namespace CrestronSharp.Tests
             rig.Driver.setPower(2, 0, "Z");
             Assert.True(rig.Receives("Z2off"));
             Assert.True(rig.Reports("DigitalOutArrayCallbackFn 1 2 0", 2));
+            rig.Driver.setGroup(2, 1);
+            rig.Driver.setPower(1, 1, "GRP");
+            Assert.True(rig.Receives("GRP1on"));
+            Assert.True(rig.Reports("DigitalOutArrayCallbackFn 1 2 1", 2));
         }
 
         [Fact]
