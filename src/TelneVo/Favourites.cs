@@ -54,7 +54,7 @@ namespace TelneVo
                 _favourites.Add(key, favourite);
             }
 
-            else if (!_favourites[key].Contains(favourite))
+            else
             {
                 _favourites[key] = favourite;
             }
@@ -102,9 +102,8 @@ namespace TelneVo
         /// </summary>
         public void ClearAllFavourites()
         {
-            // The file is not rewritten here, so the cleared entries return at the next
-            // Initialise.
             _favourites.Clear();
+            SaveToFile();
         }
 
 

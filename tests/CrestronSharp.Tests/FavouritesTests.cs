@@ -16,15 +16,17 @@ namespace CrestronSharp.Tests
             favourites.Initialise(path);
             favourites.AddToFavourites(1, "Lounge TV");
             favourites.AddToFavourites(2, "Kitchen: radio");
-            favourites.AddToFavourites(1, "Lounge radio");
+            favourites.AddToFavourites(1, "Lounge");
 
             var again = new TelneVo.Favourites();
             again.Initialise(path);
-            Assert.Equal("Lounge radio", again.RecallFavourite(1));
+            Assert.Equal("Lounge", again.RecallFavourite(1));
             Assert.Equal("Kitchen: radio", again.RecallFavourite(2));
             Assert.Null(again.RecallFavourite(9));
-            Assert.Equal(new[] { "1:Lounge radio", "2:Kitchen: radio" }, File.ReadAllLines(path));
+            Assert.Equal(new[] { "1:Lounge", "2:Kitchen: radio" }, File.ReadAllLines(path));
 
+            again.ClearAllFavourites();
+            Assert.Empty(File.ReadAllLines(path));
             again.DeleteFile();
             Assert.False(File.Exists(path));
         }
