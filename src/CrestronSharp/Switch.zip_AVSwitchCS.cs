@@ -573,10 +573,9 @@ namespace CrestronSharp
                 string sAlln0 = null;
                 string[] sOut;
                 // The input number is the last space-separated token, and the tokens before it are
-                // outputs. For "3 4 2", input 2 is routed to outputs 3 and 4. An input of 0 passes
-                // the test even when no input device has that key, and then sIn stays null.
+                // outputs. For "3 4 2", input 2 is routed to outputs 3 and 4.
                 // Convert.ToInt16 throws on a non-numeric token or one outside -32768..32767.
-                if (Convert.ToInt16(_switchData.Split(' ').Last()) == 0 || _inputDevices.TryGetValue(Convert.ToInt16(_switchData.Split(' ').Last()), out sIn))
+                if (_inputDevices.TryGetValue(Convert.ToInt16(_switchData.Split(' ').Last()), out sIn))
                 {
                     _debug.PrintLine("++ExtractInputAndOutputForSwitch Input Device = " + sIn.Alias);
                     if (_canUseMultiSwitch)
@@ -875,7 +874,7 @@ namespace CrestronSharp
                     string outputsString =
                         _cmd.Substring(_cmd.IndexOf("OUTPUT_ALIAS[") + 13, _cmd.Length - 1 - (_cmd.IndexOf("OUTPUT_ALIAS[") + 13));
 
-                    if (inputsString != null && (inputsString.Length > 0 || outputsString != null) && outputsString.Length > 0)
+                    if (inputsString != null && (inputsString.Length > 0 || (outputsString != null && outputsString.Length > 0)))
                     {
 
                         if (inputsString != null && inputsString.Length > 0)
@@ -953,9 +952,9 @@ namespace CrestronSharp
         /// <summary>
         /// Expects "SERIAL_TX n text" or "SERIAL_RX n text", where TX targets input n and RX
         /// targets output n. The text is sent as space-separated two-digit hex bytes, so "AB"
-        /// becomes "41 42 ". Text is taken from the third token only, so the payload cannot contain
-        /// spaces. An unknown device returns at once, and any later commands stay in the buffer
-        /// until the next call.
+        /// becomes "41 42 ". The text is all that follows the device number, spaces included. An
+        /// unknown device returns at once, and any later commands stay in the buffer until the
+        /// next call.
         /// </summary>
         public void SerialChg(SimplSharpString inputBuffer)
         {
@@ -975,7 +974,7 @@ namespace CrestronSharp
                 var CommandSplit = CommandData.Split(' ');
                 string header = CommandSplit[0];
                 string deviceNumber = CommandSplit[1];
-                string msg = CommandSplit[2];
+                string msg = string.Join(" ", CommandSplit.Skip(2));
 
                 _debug.PrintLine("header " + header);
                 _debug.PrintLine("deviceNumber " + deviceNumber);
@@ -1077,7 +1076,7 @@ namespace CrestronSharp
 
                     // Have to add the rest of the command at the end
                     // e.g. set user alias user_index:OUTPUT_ALIAS[1]:Remove alpha=1;
-                    CommandData = msgCmd + CommandData.Substring(CommandData.IndexOf("]", CommandData.IndexOf("INPUT_ALIAS[") + 12) + 1);
+                    msgCmd = CommandData = msgCmd + CommandData.Substring(CommandData.IndexOf("]", CommandData.IndexOf("INPUT_ALIAS[") + 12) + 1);
                 }
 
                 if (CommandData.IndexOf("OUTPUT_ALIAS[") > -1)

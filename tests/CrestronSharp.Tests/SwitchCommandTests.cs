@@ -26,22 +26,26 @@ namespace CrestronSharp.Tests
             var rig = new SwitchRig();
             rig.Driver.AddTobuffer("set user alias user_index:OUTPUT_ALIAS[1]:Remove alpha=1;", "oneway");
             rig.Driver.AddTobuffer("cec INPUT_ALIAS[1,2] to OUTPUT_ALIAS[2,9] now;", "oneway");
-            Assert.True(rig.Receives("cec  IN1-BluRay IN2-Sky to  OUT2-Kitchen now"));
-            Assert.Equal(new[] { "set user alias user_index: OUT1-Lounge:Remove alpha=1", "cec  IN1-BluRay IN2-Sky to  OUT2-Kitchen now" }, rig.Commands);
+            rig.Driver.AddTobuffer("config set device audio INPUT_ALIAS[1,2] on;", "oneway");
+            Assert.True(rig.Receives("config set device audio  IN1-BluRay IN2-Sky on"));
+            Assert.Equal(new[]
+            {
+                "set user alias user_index: OUT1-Lounge:Remove alpha=1", "cec  IN1-BluRay IN2-Sky to  OUT2-Kitchen now", "config set device audio  IN1-BluRay IN2-Sky on",
+            }, rig.Commands);
         }
 
         [Fact]
         public void SerialTextIsSentInHexAndSettingsOnTheNextDeviceList()
         {
             var rig = new SwitchRig();
-            rig.Driver.SerialChg("SERIAL_TX 1 AB;");
+            rig.Driver.SerialChg("SERIAL_TX 1 A B;");
             rig.Driver.SerialChg("SERIAL_RX 2 ok;");
-            rig.Driver.SerialSettingsChg("config set device rs232setting 9600 INPUT_ALIAS[1]OUTPUT_ALIAS[2];");
+            rig.Driver.SerialSettingsChg("config set device rs232setting 9600 INPUT_ALIAS[1]OUTPUT_ALIAS[];config set device rs232setting 9600 INPUT_ALIAS[]OUTPUT_ALIAS[2];");
             rig.ReadDeviceList();
             rig.ReadDeviceList();
             Assert.Equal(new[]
             {
-                "config set device rs232 2 41 42  IN1-BluRay", "config set device rs232 2 6F 6B  OUT2-Kitchen", "config get devicelist",
+                "config set device rs232 2 41 20 42  IN1-BluRay", "config set device rs232 2 6F 6B  OUT2-Kitchen", "config get devicelist",
                 "config set device rs232mode 2 00:1a:2b:00:00:01", "config set device rs232setting 9600  00:1a:2b:00:00:01",
                 "config set device rs232mode 2 00:1a:2b:00:01:02", "config set device rs232setting 9600  00:1a:2b:00:01:02",
                 "config get devicelist",

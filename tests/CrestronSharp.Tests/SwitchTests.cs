@@ -147,6 +147,7 @@ namespace CrestronSharp.Tests
             var rig = new SwitchRig();
             rig.Driver.AddTobuffer("SW 3=1;", "comb");
             rig.Driver.AddTobuffer("SW 1,2=3;", "comb");
+            rig.Driver.AddTobuffer("SW 1=0;", "video");
             rig.Driver.AddTobuffer("SW 2=1;", "video");
             Assert.True(rig.Receives("matrix aset :video IN1-BluRay OUT2-Kitchen"));
             Assert.Equal(new[] { "matrix aset :video IN1-BluRay OUT2-Kitchen" }, rig.Commands);
