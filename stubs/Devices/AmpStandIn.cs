@@ -168,7 +168,7 @@ namespace Devices
 
         /// <summary>
         /// Changes every zone in the group, the answer a line a zone: "Z&lt;n&gt;" and what the
-        /// change returns; "xx" when the change takes no zone's value, which is the same for all.
+        /// change returns; "xx" when the change refuses its value, which it does at the first zone.
         /// </summary>
         string ForGroup(int group, Func<Zone, string> change)
         {
