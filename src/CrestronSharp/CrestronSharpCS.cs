@@ -475,7 +475,7 @@ namespace CrestronSharp
             // DXOardigvoltageok
 
 
-            Match results = Regex.Match(data, @"(Z|GRP|DXO)(\w\d?)([a-z]+)([A-Z0-9-]+)?([a-z])?");
+            Match results = Regex.Match(data, @"(Z|GRP|DXO)(\w\d?)([a-z]+),?([A-Z0-9-]+)?([a-z])?");
 
             if (results.Success)
             {
@@ -540,7 +540,8 @@ namespace CrestronSharp
                         updateVolume(zone, int.Parse(param));
                         break;
                     case "loudness":
-                        DigitalOutArrayCallbackFn((uint)DigitalArrayJoin.LOUDNESS, Convert.ToUInt32(zone), UInt32.Parse(param));
+                        // The state comes as a digit, "Z3loudness1", or as text, "Z3loudness on".
+                        DigitalOutArrayCallbackFn((uint)DigitalArrayJoin.LOUDNESS, Convert.ToUInt32(zone), param == "" ? (data.EndsWith(" on") ? 1u : 0u) : UInt32.Parse(param));
                         break;
                     case "source":
                         updateSwitch(zone, convertedZone, param);

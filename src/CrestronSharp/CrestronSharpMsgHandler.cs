@@ -101,12 +101,11 @@ namespace CrestronSharp
                 return null;
             }
 
-            // If the echo of the last sent message appears, lastMsg.Length characters are removed
-            // from the start of the buffer.
+            // If the echo of the last sent message appears, it is removed from where it stands.
             int index = inputBuffer.IndexOf(lastMsg);
             if (index != -1)
             {
-                inputBuffer = inputBuffer.Remove(0, lastMsg.Length);
+                inputBuffer = inputBuffer.Remove(index, lastMsg.Length);
             }
             // A blank line (CRLF CRLF) in a reply longer than 32 characters marks a status block.
             // Everything after the first blank line goes to parseSystemStat.

@@ -151,6 +151,10 @@ namespace CrestronSharp.Tests
             Assert.True(rig.Reports("DigitalOutArrayCallbackFn 5 3 1", 2));
             Assert.Equal(2, rig.Count("DigitalOutArrayCallbackFn 10 2 0"));
             Assert.Equal(2, rig.Count("DigitalOutArrayCallbackFn 5 2 0"));
+
+            // A loudness reply may give its state as text.
+            rig.Driver.OnCompleteMessageReceived("Z4loudness on", "LOUDNESS");
+            Assert.Equal(1, rig.Count("DigitalOutArrayCallbackFn 5 4 1"));
         }
 
         [Fact]
@@ -168,6 +172,10 @@ namespace CrestronSharp.Tests
             Assert.True(rig.Receives("GRP3sourceMX5"));
             Assert.DoesNotContain("Z2sourceMX5", rig.Amp.Received);
             Assert.True(rig.Reports("AnalogOutArrayCallbackFn 9 2 5"));
+
+            // A source reply may put a comma before the source.
+            rig.Driver.OnCompleteMessageReceived("Z4source,BX1a", "SOURCE");
+            Assert.Equal(1, rig.Count("AnalogOutArrayCallbackFn 9 4 15"));
         }
 
         [Fact]
@@ -283,6 +291,29 @@ namespace CrestronSharp.Tests
 
             Assert.True(rig.Reports("DigitalOutArrayCallbackFn 1 4 1"));
             Assert.Equal(2, rig.Amp.Received.Count(c => c == "Z4bogus"));
+
+            // An echo behind other text is taken out where it stands, and the text before it is kept.
+            new InputOf(rig.Driver).Handle("Z5on\r\nZ2setvol50\rZ2vol50\r\n", new MessageItem("Z2setvol50\r", "VOLUME2", 10000, 3));
+            Assert.Equal(1, rig.Count("DigitalOutArrayCallbackFn 1 5 1"));
+        }
+
+        /// <summary>
+        /// Hands the amplifier's message handler its input as the connection does.
+        /// </summary>
+        sealed class InputOf : CrestronSharpMsgHandler
+        {
+            public InputOf(CrestronSharpCS parent)
+                : base(parent)
+            {
+                PollTime = 0;
+            }
+
+            public void Handle(string input, MessageItem lastSent)
+            {
+                bool more;
+                bool async;
+                OnHandleInput(input, lastSent, out more, out async);
+            }
         }
     }
 }
