@@ -119,9 +119,9 @@ namespace CrestronSharp
         protected override void OnDisconnected(out bool keepDisconnected, out int reconnectTime)
         {
             _debug.PrintLine("onDisconnected()");
+            reconnectTime = (ConnectState >= CONNECTION_STATE_CONNECTED_TCP) ? 0 : 5000; // reconnect anytime if were previously connected, otherwise respect timeout
             SetConnectState(CONNECTION_STATE_DISCONNECTED);
             keepDisconnected = false; //auto reconnect
-            reconnectTime = (ConnectState >= CONNECTION_STATE_CONNECTED_TCP) ? 0 : 5000; // reconnect anytime if were previously connected, otherwise respect timeout
         }
 
         protected override void OnSendHeartbeat()

@@ -367,6 +367,10 @@ namespace CrestronSharp
             MatchCollection matches = deviceListRegex.Matches(deviceListRaw);
 
             _invalidAliasCount = 0;
+            // Each list maps its own devices afresh, so no number keeps a device the list no
+            // longer shows.
+            _inputDevices.Clear();
+            _outputDevices.Clear();
 
             foreach (Match m in matches)
             {
@@ -512,12 +516,13 @@ namespace CrestronSharp
 
                 if (_buffer.Contains(";"))
                 {
-                    // A failed one-way command is only logged, and _buffer keeps its old content.
-                    // The same command is then retried on the next ';'.
+                    // A failed one-way command is only logged, and _buffer keeps only the text after
+                    // its last ';', so the command is not tried again with the next one.
                     try {
                         _buffer = OneWayCommand(_buffer);
                     } catch (Exception e)
                     {
+                        _buffer = _buffer.Substring(_buffer.LastIndexOf(';') + 1);
                         _debug.PrintLine("--------------caught exception {0}", e.Message);
                         _debug.PrintLine("++++++++++++++caught exception {0}", e.ToString());
                     }
@@ -529,7 +534,13 @@ namespace CrestronSharp
 
                 if (_buffer.Contains(";"))
                 {
-                    _buffer = OneWayCommand(_buffer);
+                    try {
+                        _buffer = OneWayCommand(_buffer);
+                    } catch
+                    {
+                        _buffer = _buffer.Substring(_buffer.LastIndexOf(';') + 1);
+                        throw;
+                    }
                 }
             }
         }
@@ -1222,7 +1233,9 @@ namespace CrestronSharp
             string regexPattern = "^((in)|(out))([0-9]+)(-(\\S+))?$";
             Regex regex = new Regex(pattern: regexPattern, options: RegexOptions.IgnoreCase);
             Match matches = regex.Match(aliasName);
-            if (matches.Success)
+            // A receiver named IN# or a transmitter named OUT# is not a valid alias.
+            bool isValid = matches.Success && (matches.Groups[1].ToString().ToLower() == "in" ? _transmitters : _receivers).ContainsKey(mac);
+            if (isValid)
             {
                 string type = matches.Groups[1].ToString();
                 ushort deviceNumber = Convert.ToUInt16(matches.Groups[4].ToString());
@@ -1259,7 +1272,7 @@ namespace CrestronSharp
             {
                 CrestronConsole.Print("Unexpected alias. Please ensure aliases follow the format IN#-Name or OUT#-Name, e.g. IN1-BluRay or OUT2-Lounge");
             }
-            return matches.Success;
+            return isValid;
         }
 
         /// <summary>
@@ -1273,8 +1286,6 @@ namespace CrestronSharp
             foreach (KeyValuePair<int, MxNetDevice> outputPair in _outputDevices)
             {
                 int output = outputPair.Key;
-                // The mapped device is the one first discovered; the last device list holds what
-                // it shows now.
                 string txName = _receivers[outputPair.Value.Mac].Tx;
 
                 foreach (KeyValuePair<int, MxNetDevice> inputPair in _inputDevices)

@@ -24,6 +24,8 @@ namespace CrestronSharp.Tests
         public void OneWayCommandsGetTheAliasesInPlace()
         {
             var rig = new SwitchRig();
+            // A command that fails is dropped, and keeps none of the later ones from going out.
+            rig.Driver.AddTobuffer("set INPUT_ALIAS[x] on;", "oneway");
             rig.Driver.AddTobuffer("set user alias user_index:OUTPUT_ALIAS[1]:Remove alpha=1;", "oneway");
             rig.Driver.AddTobuffer("cec INPUT_ALIAS[1,2] to OUTPUT_ALIAS[2,9] now;", "oneway");
             rig.Driver.AddTobuffer("config set device audio INPUT_ALIAS[1,2] on;", "oneway");

@@ -73,11 +73,19 @@ namespace CrestronSharp.Tests
             Assert.True(rig.Reports("SwitchFeedbackDelegate SW 2=2; comb"));
 
             rig.Driver.SetPollTime(50);
-            Assert.True(rig.Receives("config get devicelist", 3));
+            Assert.True(rig.Reports("ConfigurationStatusDelegate 2 alias names are incorrectly configured.", 3));
             rig.Driver.SetPollTime(0);
+            int named = rig.Count("AliasExtractInDelegate 1 BluRay");
             rig.Driver.Reinitialise();
-            Assert.True(rig.Reports("AliasExtractInDelegate 1 BluRay", 2));
+            Assert.True(rig.Reports("AliasExtractInDelegate 1 BluRay", named + 1));
             Assert.Equal(1, rig.Count("ConnectionStatusDelegate CONNECTED"));
+
+            // A re-read list maps a renamed input under its new name, and a receiver named IN#
+            // is an incorrect alias that stops none of the list.
+            rig.Driver.AddTobuffer("config set device id IN1-Roku 00:1a:2b:00:00:01;config set device id IN7-Bad 00:1a:2b:00:01:5f;", "oneway");
+            rig.ReadDeviceList();
+            rig.Driver.AddTobuffer("SW 1=1;", "video");
+            Assert.True(rig.Receives("matrix aset :video IN1-Roku OUT1-Lounge"));
         }
 
         [Fact]
