@@ -32,10 +32,10 @@ namespace TelneVo
                     while (line != null)
                     {
                         // Each line is "key:value", split at the first colon, so the value may
-                        // itself contain colons. Convert.ToInt16 limits keys read back to
-                        // -32768..32767 and throws on a line without a colon or a non-numeric key;
-                        // a repeated key also throws because Add refuses duplicates.
-                        _favourites.Add(Convert.ToInt16(line.Substring(0, line.IndexOf(":"))), line.Substring(line.IndexOf(":") + 1, line.Length - (line.IndexOf(":") + 1)));
+                        // itself contain colons. Convert.ToInt32 throws on a line without a colon
+                        // or a non-numeric key; a repeated key also throws because Add refuses
+                        // duplicates.
+                        _favourites.Add(Convert.ToInt32(line.Substring(0, line.IndexOf(":"))), line.Substring(line.IndexOf(":") + 1, line.Length - (line.IndexOf(":") + 1)));
                         line = sr.ReadLine();
                     }
                 }

@@ -107,7 +107,7 @@ namespace Janus.MessageHandler
         }
 
         public MessageItem(object message, string tag, BlockTagsType Position, int timeout, int retries, int priority)
-            : this(message, tag, Position, timeout, null, retries, 0)
+            : this(message, tag, Position, timeout, null, retries, priority)
         {
         }
 
