@@ -1165,7 +1165,7 @@ namespace CrestronSharp
                 string saveStr = "";
                 foreach (KeyValuePair<int, MxNetDevice> kvPair in outputs)
                 {
-                    foreach (KeyValuePair<int, MxNetDevice> inputPair in _inputDevices.Where(d => d.Value.Alias == _receivers[kvPair.Value.Mac].Tx))
+                    foreach (KeyValuePair<int, MxNetDevice> inputPair in _inputDevices.Where(d => d.Value.Alias == kvPair.Value.Tx))
                     {
                         saveStr = saveStr + kvPair.Key + " - comb SW " + inputPair.Key + ";";
                     }
@@ -1286,7 +1286,7 @@ namespace CrestronSharp
             foreach (KeyValuePair<int, MxNetDevice> outputPair in _outputDevices)
             {
                 int output = outputPair.Key;
-                string txName = _receivers[outputPair.Value.Mac].Tx;
+                string txName = outputPair.Value.Tx;
 
                 foreach (KeyValuePair<int, MxNetDevice> inputPair in _inputDevices)
                 {
