@@ -552,10 +552,10 @@ namespace CrestronSharp
                     case "bass":
                         // Amp bass/treble values are signed around zero. Adding 10 puts them on
                         // the panel's 0..20 scale. For example, "bass-4" gives 6.
-                        updateBass(zone, int.Parse(param) + 10);
+                        updateBass(zone, int.Parse(param) + (int)Bass.OFFSET);
                         break;
                     case "treble":
-                        updateTreble(zone, int.Parse(param) + 10);
+                        updateTreble(zone, int.Parse(param) + (int)Treble.OFFSET);
                         break;
                     default:
                         _debug.PrintLine("RX CMD : Not Processed : " + cmd);
@@ -611,10 +611,10 @@ namespace CrestronSharp
         private void SendConnStatus(SimplSharpString connStatus, ushort connState)
         {
             if (null != StrOutCallbackFn)
-                StrOutCallbackFn((uint)1, connStatus);
+                StrOutCallbackFn((uint)SerialJoin.CONNECTION_STATUS, connStatus);
 
             if (null != DigitalOutCallbackFn)
-                DigitalOutCallbackFn((uint)1, connState);
+                DigitalOutCallbackFn((uint)DigitalJoin.CONNECTED, connState);
         }
 
         public void parseSystemStat(string csv)
@@ -689,12 +689,12 @@ namespace CrestronSharp
                     break;
                 case (int)csvMap.BASS:
                     intVal = int.Parse(value);
-                    intVal += 10;
+                    intVal += (int)Bass.OFFSET;
                     updateBass(zone, intVal);
                     break;
                 case (int)csvMap.TREBLE:
                     intVal = int.Parse(value);
-                    intVal += 10;
+                    intVal += (int)Treble.OFFSET;
                     updateTreble(zone, intVal);
                     break;
                 case (int)csvMap.EQ:
@@ -835,20 +835,20 @@ namespace CrestronSharp
                     switch (param2)
                     {
                         case "1":
-                            AnalogOutArrayCallbackFn((uint)AnalogArrayJoin.SOURCE, Convert.ToUInt32(zone), 15);
+                            AnalogOutArrayCallbackFn((uint)AnalogArrayJoin.SOURCE, Convert.ToUInt32(zone), (uint)Inputs.LOCAL);
                             break;
                         case "2":
                         case "a":
-                            AnalogOutArrayCallbackFn((uint)AnalogArrayJoin.SOURCE, Convert.ToUInt32(zone), 13);
+                            AnalogOutArrayCallbackFn((uint)AnalogArrayJoin.SOURCE, Convert.ToUInt32(zone), (uint)Inputs.BUS_A);
                             break;
                         case "3":
                         case "b":
-                            AnalogOutArrayCallbackFn((uint)AnalogArrayJoin.SOURCE, Convert.ToUInt32(zone), 14);
+                            AnalogOutArrayCallbackFn((uint)AnalogArrayJoin.SOURCE, Convert.ToUInt32(zone), (uint)Inputs.BUS_B);
                             break;
                     }
                     break;
                 case "LX":
-                    AnalogOutArrayCallbackFn((uint)AnalogArrayJoin.SOURCE, Convert.ToUInt32(zone), 15);
+                    AnalogOutArrayCallbackFn((uint)AnalogArrayJoin.SOURCE, Convert.ToUInt32(zone), (uint)Inputs.LOCAL);
                     break;
             }
 
