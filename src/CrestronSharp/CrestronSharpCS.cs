@@ -151,7 +151,7 @@ namespace CrestronSharp
         private int[] zoneGroup = new int[16];
 
         private Printer _debug;
-        private CrestronSharpMsgHandler _msgHandlerNew;
+        private CrestronSharpMsgHandler _msgHandler;
         private bool? _connected;
 
         // Amp specific params
@@ -352,12 +352,12 @@ namespace CrestronSharp
 
             var _comms = new TCPSocketClient();
             _comms.Initialise(Ip_Address, Port, 32000);
-            _msgHandlerNew = new CrestronSharpMsgHandler(this);
+            _msgHandler = new CrestronSharpMsgHandler(this);
 
-            _msgHandlerNew.onConnectStateChanged += new MessageHandler.ConnectStateChangedEventHandler(ConnectionStateChanged);
-            _msgHandlerNew.Initialize(_comms);
+            _msgHandler.onConnectStateChanged += new MessageHandler.ConnectStateChangedEventHandler(ConnectionStateChanged);
+            _msgHandler.Initialize(_comms);
 
-            _msgHandlerNew.OpenComms();
+            _msgHandler.OpenComms();
 
             // kick off poll to update power status
 
@@ -384,7 +384,7 @@ namespace CrestronSharp
             CreateTCPConnection(ipAddress, (ushort)port);
 
             // The input is in minutes. For example, 2 becomes 120000 ms.
-            _msgHandlerNew.PollTime = pollTime * 60000; // poll time is passed in minutes, convert to milliseconds
+            _msgHandler.PollTime = pollTime * 60000; // poll time is passed in minutes, convert to milliseconds
 
             //  Track target and actual volumes sent to the amp. This allows for the display of target volumes on the user interface
             // while waiting for the amp to actually change to the requested volume. Target volume is an analog join with same index as the volume
@@ -423,7 +423,7 @@ namespace CrestronSharp
 
             // Every command gets a carriage-return terminator and is passed on with 10000 and 3 as
             // its last two arguments.
-            _msgHandlerNew.AddMessage(new MessageItem(cmd+"\r", tag, 10000, 3));
+            _msgHandler.AddMessage(new MessageItem(cmd+"\r", tag, 10000, 3));
         }
 
         void ConnectionStateChanged(int newState, int oldState)
@@ -590,7 +590,7 @@ namespace CrestronSharp
 
                     // Only the exact text "on" means on. Anything else, including an empty reply,
                     // reports off.
-                    uint loud_val = ((data == "on") ? (uint)1 : (uint)0);
+                    uint loud_val = data == "on" ? 1u : 0u;
 
                     DigitalOutArrayCallbackFn((uint)DigitalArrayJoin.LOUDNESS, Convert.ToUInt32(zone), loud_val);
 
@@ -605,7 +605,7 @@ namespace CrestronSharp
 
             _debug = Manager.CreatePrinter(this);
 
-            _msgHandlerNew = new CrestronSharpMsgHandler(this);
+            _msgHandler = new CrestronSharpMsgHandler(this);
         }
 
         private void SendConnStatus(SimplSharpString connStatus, ushort connState)
@@ -1163,12 +1163,12 @@ namespace CrestronSharp
                     if (action == "UP")
                     {
                         newVol = zoneVolume[zone] + (int)Volumes.INCREMENT;
-                        setVolume(zone, (ushort)newVol, type);
+                        setVolume(zone, newVol, type);
                     }
                     else
                     {
                         newVol = zoneVolume[zone] - (int)Volumes.INCREMENT;
-                        setVolume(zone, (ushort)newVol, type);
+                        setVolume(zone, newVol, type);
                     }
                 }
                 else
@@ -1225,16 +1225,16 @@ namespace CrestronSharp
             {
                 if (valueCheck(action, zoneBass[zone], (int)Bass.MAX, (int)Bass.MIN, (int)Bass.INCREMENT))
                 {
-                    int newVol;
+                    int newBass;
                     if (action == "UP")
                     {
-                        newVol = zoneBass[zone] + (int)Bass.INCREMENT;
-                        setBass(zone, (ushort)newVol, type);
+                        newBass = zoneBass[zone] + (int)Bass.INCREMENT;
+                        setBass(zone, newBass, type);
                     }
                     else
                     {
-                        newVol = zoneBass[zone] - (int)Bass.INCREMENT;
-                        setBass(zone, (ushort)newVol, type);
+                        newBass = zoneBass[zone] - (int)Bass.INCREMENT;
+                        setBass(zone, newBass, type);
                     }
                 }
                 else
@@ -1283,16 +1283,16 @@ namespace CrestronSharp
 
                 if (valueCheck(action, zoneTreble[zone], (int)Treble.MAX, (int)Treble.MIN, (int)Treble.INCREMENT))
                 {
-                    int newVol;
+                    int newTreble;
                     if (action == "UP")
                     {
-                        newVol = zoneTreble[zone] + (int)Treble.INCREMENT;
-                        setTreble(zone, (ushort)newVol, type);
+                        newTreble = zoneTreble[zone] + (int)Treble.INCREMENT;
+                        setTreble(zone, newTreble, type);
                     }
                     else
                     {
-                        newVol = zoneTreble[zone] - (int)Treble.INCREMENT;
-                        setTreble(zone, (ushort)newVol, type);
+                        newTreble = zoneTreble[zone] - (int)Treble.INCREMENT;
+                        setTreble(zone, newTreble, type);
                     }
                 }
                 else
@@ -1360,15 +1360,15 @@ namespace CrestronSharp
                     switch (zone)
                     {
                         case 9:
-                            return input == true ? "DXa" : "DXOa";
+                            return input ? "DXa" : "DXOa";
                         case 10:
-                            return input == true ? "DXb" : "DXOb";
+                            return input ? "DXb" : "DXOb";
                         case 11:
-                            return input == true ? "DXc" : "DXOc";
+                            return input ? "DXc" : "DXOc";
                         case 12:
-                            return input == true ? "DXd" : "DXOd";
+                            return input ? "DXd" : "DXOd";
                         default:
-                            return input == true ? "MX" + zone : type + zone;
+                            return input ? "MX" + zone : type + zone;
                     }
             }
 
@@ -1383,7 +1383,7 @@ namespace CrestronSharp
 
             // A grouped zone cannot be switched on its own. Only a GRP-type request may change the
             // source while zoneGroup is non-zero.
-            if (validZoneForModel(zone) && validSourceForModel(source) && (zoneGroup[zone] == 0 || ((type == "GRP") ? true : false)))
+            if (validZoneForModel(zone) && validSourceForModel(source) && (zoneGroup[zone] == 0 || type == "GRP"))
             {
                 cmd = sw + "source" + sw2;
                 sendToQueue(cmd, "ZONE_SWITCH" + zone.ToString());
