@@ -196,9 +196,9 @@ namespace CrestronSharp
         private void ConnectionStateChanged(int newState, int oldState)
         {
             _debug.PrintLine("OnConnectStateChanged, oldState=" + oldState + ", newState=" + newState);
-            // 32767 and 0 are the handler's connected and disconnected states. Any other value is
-            // only logged.
-            if (newState == 32767)
+            // COMPLETE_CONNECTION and 0 are the handler's connected and disconnected states. Any
+            // other value is only logged.
+            if (newState == (int)Janus.MessageHandler.ConnectionState.COMPLETE_CONNECTION)
             {
                 _debug.PrintLine("CONNECTED");
                 SendConnStatus("CONNECTED", 1);
@@ -395,7 +395,6 @@ namespace CrestronSharp
                 foreach (Match kvpair in infoMatches)
                 {
                     var key = kvpair.Groups[1].Value;
-                    _ = kvpair.Groups[2].Value;
                     var unquotedVal = kvpair.Groups[3].Value;
                     var quotedVal = kvpair.Groups[4].Value;
 
@@ -931,7 +930,7 @@ namespace CrestronSharp
             List<int> sendersInitEnum = new List<int>(_senderInitialised.Keys);
             foreach (int i in sendersInitEnum)
             {
-                if (_inputDevices.ContainsKey((int)i) && (!_senderInitialised[i]))
+                if (_inputDevices.ContainsKey(i) && (!_senderInitialised[i]))
                 {
                     string cmd = "config set device rs232mode 2 " + _inputDevices[i].Mac;
                     _debug.PrintLine("InitialiseSerialPorts: commandToSend=" + cmd);
@@ -945,7 +944,7 @@ namespace CrestronSharp
             List<int> receiversInitEnum = new List<int>(_receiverInitialised.Keys);
             foreach (int i in receiversInitEnum)
             {
-                if (_outputDevices.ContainsKey((int)i) && (!_receiverInitialised[i]))
+                if (_outputDevices.ContainsKey(i) && (!_receiverInitialised[i]))
                 {
                     string cmd = "config set device rs232mode 2 " + _outputDevices[i].Mac;
                     _debug.PrintLine("InitialiseSerialPorts: commandToSend=" + cmd);
