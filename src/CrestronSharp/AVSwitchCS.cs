@@ -339,20 +339,20 @@ namespace CrestronSharp
                 int tablePos = _rxDataBuffer.IndexOf("\r\n\r\n");
                  _debug.PrintLine("_rxDataBuffer pos " + tablePos);
                 // The extracted table keeps its four-character "\r\n\r\n" terminator, which
-                // ExtraReduction later strips.
+                // SplitTable later strips.
                 string tab = _rxDataBuffer.Substring(0, tablePos + 4);
                 _rxDataBuffer = _rxDataBuffer.Substring(tablePos + 4);
 
                  _debug.PrintLine(" Remain Data _rxDataBuffer.length  " + _rxDataBuffer.Length);
-                ExtraReduction(tab);
+                SplitTable(tab);
             }
 
              _debug.PrintLine(" Remain _rxDataBuffer.length after loop " + _rxDataBuffer.Length);
         }
 
-        private void ExtraReduction(string table)
+        private void SplitTable(string table)
         {
-             _debug.PrintLine("ExtraReduction " + table);
+             _debug.PrintLine("SplitTable " + table);
             if (table.Contains("matrix"))
             {
                 if ((table.Contains("information")) || (table.Contains("set")))
