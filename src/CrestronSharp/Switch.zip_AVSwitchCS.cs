@@ -179,13 +179,13 @@ namespace CrestronSharp
             string type = "comb";
             string switchCommand = "";
 
-            string _switchCommandData = "SW ";
+            string switchCommandData = "SW ";
 
-            _switchCommandData += outputKey.ToString();
-            _switchCommandData += "=";
-            _switchCommandData += inputKey.ToString();
+            switchCommandData += outputKey.ToString();
+            switchCommandData += "=";
+            switchCommandData += inputKey.ToString();
 
-            switchCommand += _switchCommandData + ";";
+            switchCommand += switchCommandData + ";";
 
             if (switchCommand.Contains(";"))
             {
@@ -578,35 +578,35 @@ namespace CrestronSharp
             switchCommand = "";
             foreach (string _switchData in switchDataSplit)
             {
-                MxNetDevice sIn = null;
-                string sAlln = null;
-                string sAlln0 = null;
+                MxNetDevice inputDevice = null;
+                string inputAlias = null;
+                string outputAlias = null;
                 string[] sOut;
                 // The input number is the last space-separated token, and the tokens before it are
                 // outputs. For "3 4 2", input 2 is routed to outputs 3 and 4.
                 // Convert.ToInt16 throws on a non-numeric token or one outside -32768..32767.
-                if (_inputDevices.TryGetValue(Convert.ToInt16(_switchData.Split(' ').Last()), out sIn))
+                if (_inputDevices.TryGetValue(Convert.ToInt16(_switchData.Split(' ').Last()), out inputDevice))
                 {
-                    _debug.PrintLine("++ExtractInputAndOutputForSwitch Input Device = " + sIn.Alias);
+                    _debug.PrintLine("++ExtractInputAndOutputForSwitch Input Device = " + inputDevice.Alias);
                     if (_canUseMultiSwitch)
-                        switchCommand += sIn.Alias;
+                        switchCommand += inputDevice.Alias;
                     else
-                        sAlln = sIn.Alias;
+                        inputAlias = inputDevice.Alias;
                     sOut = _switchData.Split(' ');
                     // Drops the last token, which is the input, leaving only the output numbers.
                     sOut = sOut.Reverse().Skip(1).Reverse().ToArray();
                     foreach (string _switchDataOut in sOut)
                     {   
                         _debug.PrintLine("++ExtractInputAndOutputForSwitch sOut " + _switchDataOut);
-                        MxNetDevice _output1;
-                        if (_outputDevices.TryGetValue(Convert.ToInt16(_switchDataOut), out _output1))
+                        MxNetDevice outputDevice;
+                        if (_outputDevices.TryGetValue(Convert.ToInt16(_switchDataOut), out outputDevice))
                         {
-                            _debug.PrintLine("++ExtractInputAndOutputForSwitch Output Device = " + _output1.Alias);
+                            _debug.PrintLine("++ExtractInputAndOutputForSwitch Output Device = " + outputDevice.Alias);
 
                             if (_canUseMultiSwitch)
-                                switchCommand += " " + _output1.Alias;
+                                switchCommand += " " + outputDevice.Alias;
                             else
-                                sAlln0 = _output1.Alias;
+                                outputAlias = outputDevice.Alias;
                         } else
                         {
                             _debug.PrintLine("++NO OUTPUT FOUND FOR " + _switchDataOut + "IN DICTIONARY");
@@ -620,20 +620,20 @@ namespace CrestronSharp
                             switchCommand += ",";
                         }
                         // Without multi-switch, one matrix command is sent per output once both
-                        // aliases are known. sAlln0 keeps the previous output, so each pass
+                        // aliases are known. outputAlias keeps the previous output, so each pass
                         // re-sends with the current output.
-                        if (!_canUseMultiSwitch && (sAlln0 != null) && (sAlln != null))
+                        if (!_canUseMultiSwitch && (outputAlias != null) && (inputAlias != null))
                         {
                             _debug.PrintLine("++Switching command type " + type);
                             if (type == "comb" || type == "video")
                             {
-                                switchCommand = "matrix aset :video " + sAlln + " " + sAlln0;
+                                switchCommand = "matrix aset :video " + inputAlias + " " + outputAlias;
                                 _debug.PrintLine("++Switching command: " + switchCommand);
                                 _msgHandler.AddMessage(new Janus.MessageHandler.MessageItem(switchCommand, "SWITCH_OUT_VIDEO" + switchCommand));
                             }
                             if (type == "comb" || type == "audio")
                             {
-                                switchCommand = "matrix aset :audio " + sAlln + " " + sAlln0;
+                                switchCommand = "matrix aset :audio " + inputAlias + " " + outputAlias;
                                 _debug.PrintLine("++Switching command: " + switchCommand);
                                 _msgHandler.AddMessage(new Janus.MessageHandler.MessageItem(switchCommand, "SWITCH_OUT_AUDIO" + switchCommand));
                             }
@@ -889,22 +889,22 @@ namespace CrestronSharp
 
                         if (inputsString != null && inputsString.Length > 0)
                         {
-                            string[] ss1 = inputsString.Split(',');
-                            foreach (String s1 in ss1)
+                            string[] inputs = inputsString.Split(',');
+                            foreach (String input in inputs)
                             {
-                                int i1 = Convert.ToInt16(s1);
-                                _senderSettings[i1] = commandToSend;
-                                _senderInitialised[i1] = false;
+                                int inputKey = Convert.ToInt16(input);
+                                _senderSettings[inputKey] = commandToSend;
+                                _senderInitialised[inputKey] = false;
                             }
                         }
                         if (outputsString != null && outputsString.Length > 0)
                         {
-                            string[] ss2 = outputsString.Split(',');
-                            foreach (String s2 in ss2)
+                            string[] outputs = outputsString.Split(',');
+                            foreach (String output in outputs)
                             {
-                                int i2 = Convert.ToInt16(s2);
-                                _receiverSettings[i2] = commandToSend;
-                                _receiverInitialised[i2] = false;
+                                int outputKey = Convert.ToInt16(output);
+                                _receiverSettings[outputKey] = commandToSend;
+                                _receiverInitialised[outputKey] = false;
                             }
                         }
 
