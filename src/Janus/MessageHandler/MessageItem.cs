@@ -129,9 +129,8 @@ namespace Janus.MessageHandler
         public long getQueueAge()
         {
             if(_queueTimestamp < 0) return 0;
-            // Ticks are 100 ns, so dividing by 10,000,000 gives whole seconds. For example,
-            // 25,000,000 ticks gives 2.
-            return (System.DateTime.Now.Ticks - _queueTimestamp)/10000000;
+            // Whole seconds: for example, 25,000,000 ticks gives 2.
+            return (System.DateTime.Now.Ticks - _queueTimestamp)/TimeSpan.TicksPerSecond;
         }
     }
 }
