@@ -45,7 +45,7 @@ namespace CrestronSharp
             // exactly two bytes gives 0.
             return (UInt16)((UInt16)bytes[0] + ((UInt16)bytes[1] << 8));
         }
-        public static byte[] UInt16ToFormattedString(UInt16 value)
+        public static byte[] UInt16ToFormattedBytes(UInt16 value)
         {
             // This is the inverse of FormattedBytesToUInt16: 0x1234 gives {0x34, 0x12}.
             return new byte[] { (byte)(value & 0xFF), (byte)((value >> 8) & 0xFF) };
